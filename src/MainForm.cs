@@ -224,7 +224,7 @@ namespace EfSignalRClient
 
                 _connection.On<string, DateTime>("DatabaseChanged", OnDatabaseChanged);
 
-                _connection.Closed += async (error) =>
+                _connection.Reconnecting += async (error) =>
                 {
                     this.Invoke(new Action(() =>
                     {
