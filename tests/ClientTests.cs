@@ -63,19 +63,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J2_LiveMessageIsAnnouncedAndTipped()
-        {
-            StartProgram();
-            SendMessage("李四", "下午三点开会");
-            Wait(() => Unread().Count == 1);
-            Assert.Equal(("", "下午三点开会", "李四"), (Unread()[0].Id, Unread()[0].Content, Unread()[0].Sender));
-            Wait(() => Balloon("新消息提醒|下午三点开会"));
-            Wait(() => Log().Contains("POST " + Url + "/CbMessage/UpdateMessageTip?id= "));
-            Wait(() => Field<NotifyIcon>("notifyIcon").Icon == Field<Icon>("originalIconw"));
-        }
-
-        [Fact]
-        public void J2_BalloonCutsTextLongerThanSixtyCharacters()
+        public void J2_LiveMessageIsAnnouncedWithTextCutPastSixtyCharacters()
         {
             StartProgram();
             string sixty = new string('甲', 60);
@@ -83,7 +71,9 @@ namespace EfSignalRClient.Tests
             Wait(() => Balloon("新消息提醒|" + sixty));
             SendMessage("李四", sixty + "乙");
             Wait(() => Balloon("新消息提醒|" + new string('甲', 57) + "..."));
-            Assert.Equal(sixty + "乙", Unread()[1].Content);
+            Assert.Equal(new[] { "|" + sixty + "|李四", "|" + sixty + "乙|李四" }, Unread().Select(m => m.Id + "|" + m.Content + "|" + m.Sender));
+            Assert.Contains("POST " + Url + "/CbMessage/UpdateMessageTip?id= ", Log());
+            Wait(() => Field<NotifyIcon>("notifyIcon").Icon == Field<Icon>("originalIconw"));
         }
 
         [Fact]
@@ -209,14 +199,14 @@ namespace EfSignalRClient.Tests
                 Login(login, "", "x");
                 Login(login, "lisi", "pw123");
             });
-            form.BeginInvoke(new Action(() => Call("Logout_Click")));
+            form.BeginInvoke(new Action(() => MenuItem("退出登录").PerformClick()));
             Wait(() => refused && Properties.Settings.Default.Username == "lisi");
             Assert.Equal("pw123", Properties.Settings.Default.Password);
             Wait(() => Field<NotifyIcon>("notifyIcon").Visible && Field<HubConnection>("_connection").State == HubConnectionState.Connected);
 
             OnDialog(f => f.Text == "确认退出", f => f.DialogResult = DialogResult.Yes);
             OnDialog(f => f is LoginForm, login => login.DialogResult = DialogResult.Cancel);
-            form.BeginInvoke(new Action(() => Call("Logout_Click")));
+            form.BeginInvoke(new Action(() => MenuItem("退出登录").PerformClick()));
             Wait(() => !running);
         }
 
@@ -343,9 +333,6 @@ namespace EfSignalRClient.Tests
         private void Ui(Action action) => form.Invoke(action);
 
         private T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-        private void Call(string handler) =>
-            typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object?[] { null, EventArgs.Empty });
 
         private List<UnreadMessage> Unread() => Ui(() => Field<List<UnreadMessage>>("unreadMessages").ToList());
 
