@@ -45,10 +45,13 @@ app.MapPost("/messages", async (string sender, string message, IHubContext<Messa
 
 app.MapPost("/CbMessage/UpdateMessageTip", (string? id) =>
 {
-    JsonObject? notice = MessageHub.Find(id);
-    if (notice != null)
+    lock (MessageHub.Notices)
     {
-        notice["tipped"] = true;
+        JsonObject? notice = MessageHub.Find(id);
+        if (notice != null)
+        {
+            notice["tipped"] = true;
+        }
     }
     return Results.Ok();
 });
