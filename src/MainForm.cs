@@ -157,6 +157,12 @@ namespace EfSignalRClient
         {
             try
             {
+                // 先停止并释放原有连接，避免重复接收消息
+                if (_connection != null)
+                {
+                    await _connection.DisposeAsync();
+                }
+
                 _connection = new HubConnectionBuilder()
                     .WithUrl(_serverUrl)
                     .WithAutomaticReconnect()

@@ -181,6 +181,11 @@ namespace EfSignalRClient.Tests
             Ui(() => MenuItem("重新连接服务器").PerformClick());
             Wait(() => Unread().Count == 1 && Unread()[0].Content == "报表已生成(财务部)");
             Wait(() => (bool)Notices()[0]["tipped"]!);
+            // 旧连接已停止：重连后的消息只收到一次
+            SendMessage("李四", "重连后的消息");
+            Wait(() => Unread().Count >= 2);
+            Thread.Sleep(500);
+            Assert.Equal(2, Unread().Count);
         }
 
         [Fact]
