@@ -253,6 +253,7 @@ namespace EfSignalRClient
             }
             catch (Exception ex)
             {
+                ShowSystemNotification("无法连接到服务器: " + ex.Message);
             }
         }
 

@@ -63,6 +63,14 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
+        public void J1_UnreachableServerAtStartIsAnnounced()
+        {
+            StopServer();
+            StartProgram(false);
+            Wait(() => Balloon("DORMERIO-消息助手|无法连接到服务器: ", true));
+        }
+
+        [Fact]
         public void J2_LiveMessageIsAnnouncedWithTextCutPastSixtyCharacters()
         {
             StartProgram();
@@ -254,15 +262,15 @@ namespace EfSignalRClient.Tests
             Assert.Equal("", new HttpSendHelper(5).PostObjectSync(Url + "/CbMessage/QueryMessage?id=1", new { id = 1 }));
         }
 
-        // 按 Program.Main 的方式启动程序，等到连接成功
-        private void StartProgram()
+        // 按 Program.Main 的方式启动程序，等到连接成功（connect 为 false 时不等）
+        private void StartProgram(bool connect = true)
         {
             Program.MainForm = null;
             running = true;
             startSignal.Release();
             Wait(() => Program.MainForm != null && Program.MainForm.IsHandleCreated);
             form = Program.MainForm!;
-            Wait(() => Ui(() => Field<HubConnection?>("_connection")?.State == HubConnectionState.Connected));
+            Wait(() => !connect || Ui(() => Field<HubConnection?>("_connection")?.State == HubConnectionState.Connected));
         }
 
         // 所有测试的程序都在同一个 STA 线程上运行（Mono 只把退出消息送到第一个界面线程）
@@ -345,10 +353,11 @@ namespace EfSignalRClient.Tests
 
         private string[] Items(MessageNotifyForm popup) => Ui(() => popup.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray());
 
-        // 正在显示的托盘气球提示（Mono 中为 BalloonWindow 窗体）之一是否为 "标题|内容"
-        private bool Balloon(string titleAndText) => Ui(() => Application.OpenForms.Cast<Form>()
+        // 正在显示的托盘气球提示（Mono 中为 BalloonWindow 窗体）之一是否为 "标题|内容"（prefix 时以它开头）
+        private bool Balloon(string titleAndText, bool prefix = false) => Ui(() => Application.OpenForms.Cast<Form>()
             .Where(f => f.GetType().Name == "BalloonWindow")
-            .Any(f => f.GetType().GetProperty("Title")!.GetValue(f) + "|" + f.Text == titleAndText));
+            .Select(f => f.GetType().GetProperty("Title")!.GetValue(f) + "|" + f.Text)
+            .Any(shown => prefix ? shown.StartsWith(titleAndText) : shown == titleAndText));
 
         // 鼠标移到托盘图标上（托盘图标的 MouseMove），返回弹出的提示窗体
         private MessageNotifyForm OpenPopup()
