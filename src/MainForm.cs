@@ -300,6 +300,11 @@ namespace EfSignalRClient
                 notifyIcon.Visible = false;
                 notifyIcon.Dispose();
             }
+            foreach (ToolStripItem item in trayMenu.Items)
+            {
+                item.Image?.Dispose();
+            }
+            trayMenu.Dispose();
 
             // 创建托盘菜单
             trayMenu = new ContextMenuStrip();
