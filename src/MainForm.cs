@@ -545,7 +545,7 @@ namespace EfSignalRClient
                     }
                 }
 
-                string? url = cfgurl.LoadLUrl() + "/NoticeApi.htm?uname=" + uname + "&upass=" + upass + "&utype=" + uabc + "&sid=" + sid + "&nid=" + nid;
+                string? url = cfgurl.LoadLUrl() + "/NoticeApi.htm?uname=" + Uri.EscapeDataString(uname) + "&upass=" + Uri.EscapeDataString(upass) + "&utype=" + uabc + "&sid=" + sid + "&nid=" + nid;
                 // 使用 UseShellExecute = true，这会调用系统默认浏览器
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
