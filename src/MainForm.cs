@@ -523,29 +523,29 @@ namespace EfSignalRClient
             try
             {
                 string? sid = "";
-                string? uabc = "";
+                string? utype = "";
                 string? nid = "";
                 string? webUrl = cfgurl.LoadLUrl();
                 string? uname = EfSignalRClient.Properties.Settings.Default.Username;
                 string? upass = EfSignalRClient.Properties.Settings.Default.Password;
-                var content = helper.PostObjectSync(webUrl + "/CbMessage/QueryMessage?id=" + id, null).ToString();
-                JObject? obje = JObject.Parse(content);
-                if (obje != null)
+                var content = helper.PostObjectSync(webUrl + "/CbMessage/QueryMessage?id=" + id, null);
+                JObject? response = JObject.Parse(content);
+                if (response != null)
                 {
-                    string? dies = ((JObject)obje!)["d"]!.ToString();
-                    if (dies != "")
+                    string? data = response["d"]!.ToString();
+                    if (data != "")
                     {
-                        JObject? objed = JObject.Parse(((JObject)obje!)["d"]!.ToString());
-                        if (objed != null)
+                        JObject? message = JObject.Parse(data);
+                        if (message != null)
                         {
-                            sid = ((JObject)objed)["sid"]!.ToString();
-                            uabc = ((JObject)objed)["uabc"]!.ToString();
-                            nid = ((JObject)objed)["id"]!.ToString();
+                            sid = message["sid"]!.ToString();
+                            utype = message["uabc"]!.ToString();
+                            nid = message["id"]!.ToString();
                         }
                     }
                 }
 
-                string? url = cfgurl.LoadLUrl() + "/NoticeApi.htm?uname=" + Uri.EscapeDataString(uname) + "&upass=" + Uri.EscapeDataString(upass) + "&utype=" + uabc + "&sid=" + sid + "&nid=" + nid;
+                string? url = cfgurl.LoadLUrl() + "/NoticeApi.htm?uname=" + Uri.EscapeDataString(uname) + "&upass=" + Uri.EscapeDataString(upass) + "&utype=" + utype + "&sid=" + sid + "&nid=" + nid;
                 // 使用 UseShellExecute = true，这会调用系统默认浏览器
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
