@@ -436,7 +436,7 @@ namespace EfSignalRClient
             }
             string? webUrl = cfgurl.LoadLUrl();
             var apiUrl = webUrl + "/CbMessage/UpdateMessageTip?id=" + id;
-            var objjec = helper.PostObjectSync(apiUrl, null);
+            helper.PostObjectSync(apiUrl, null);
 
         }
 
