@@ -187,16 +187,16 @@ namespace EfSignalRClient
                         // 初始化消息列表
                         if (initialMessages != null && initialMessages.Count > 0)
                         {
-                            foreach (var es in initialMessages)
+                            foreach (var message in initialMessages)
                             {
                                 try
                                 {
-                                    string? ename = (es.GetProperty("ename").GetString() ?? "");
-                                    string? rcode = (es.GetProperty("rcode").GetString() ?? "");
-                                    string? ozt = (es.GetProperty("ozt").GetString() ?? "");
-                                    string? vtext = (es.GetProperty("vtext").GetString() ?? "");
-                                    string? id = (es.GetProperty("id").GetInt32().ToString() ?? "");
-                                    string? dcode = (es.GetProperty("dcode").GetString() ?? "");
+                                    string? ename = (message.GetProperty("ename").GetString() ?? "");
+                                    string? rcode = (message.GetProperty("rcode").GetString() ?? "");
+                                    string? ozt = (message.GetProperty("ozt").GetString() ?? "");
+                                    string? vtext = (message.GetProperty("vtext").GetString() ?? "");
+                                    string? id = (message.GetProperty("id").GetInt32().ToString() ?? "");
+                                    string? dcode = (message.GetProperty("dcode").GetString() ?? "");
                                     string? dname = (Properties.Settings.Default.dname);
 
 
