@@ -51,7 +51,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J1_StartShowsTheTrayAndConnects()
+        public void StartShowsTheTrayAndConnects()
         {
             StartProgram();
             var icon = Field<NotifyIcon>("notifyIcon");
@@ -63,7 +63,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J1_UnreachableServerAtStartIsAnnounced()
+        public void UnreachableServerAtStartIsAnnounced()
         {
             StopServer();
             StartProgram(false);
@@ -71,7 +71,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J2_LiveMessageIsAnnouncedWithTextCutPastSixtyCharacters()
+        public void LiveMessageIsAnnouncedWithTextCutPastSixtyCharacters()
         {
             StartProgram();
             string sixty = new string('甲', 60);
@@ -85,7 +85,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J3_PendingNoticesForThisUserComeOnConnect()
+        public void PendingNoticesForThisUserComeOnConnect()
         {
             StoreNotice("{\"rcode\":\"R01\",\"ename\":\"x\",\"dcode\":\"\",\"ozt\":\"(1)\",\"vtext\":5}");
             StoreNotice("{\"rcode\":\"R01\",\"ename\":\"x\",\"dcode\":\"\",\"ozt\":\"(2)\",\"vtext\":\"按部门代码\"}");
@@ -100,7 +100,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J4_PopupStaysOnIconOrPopupAndClosesWhenTheMouseLeaves()
+        public void PopupStaysOnIconOrPopupAndClosesWhenTheMouseLeaves()
         {
             StartProgram();
             SendMessage("李四", "第一条");
@@ -118,7 +118,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J4_PopupAtTheScreenEdgeStaysInsideTheWorkingAreaUnderTheCursor()
+        public void PopupAtTheScreenEdgeStaysInsideTheWorkingAreaUnderTheCursor()
         {
             StartProgram();
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
@@ -138,7 +138,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J5_ClickOnAMessageOpensItAndMarksItRead()
+        public void ClickOnAMessageOpensItAndMarksItRead()
         {
             StoreNotice("{\"rcode\":\"R01\",\"ename\":\"\",\"dcode\":\"\",\"ozt\":\"\",\"vtext\":\"第一条\",\"sid\":\"S1\",\"uabc\":\"A\"}");
             StoreNotice("{\"rcode\":\"R01\",\"ename\":\"\",\"dcode\":\"\",\"ozt\":\"\",\"vtext\":\"第二条\",\"sid\":\"S2\",\"uabc\":\"B\"}");
@@ -158,7 +158,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J6_MarkAllReadClearsTheListAndStopsFlashing()
+        public void MarkAllReadClearsTheListAndStopsFlashing()
         {
             StartProgram();
             SendMessage("李四", "第一条");
@@ -172,7 +172,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J7_EnterSystemQueriesTheMessage()
+        public void EnterSystemQueriesTheMessage()
         {
             StartProgram();
             Ui(() => MenuItem("进入系统").PerformClick());
@@ -180,7 +180,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J8_ReconnectBringsNoticesStoredSinceThen()
+        public void ReconnectBringsNoticesStoredSinceThen()
         {
             StartProgram();
             StoreNotice("{\"rcode\":\"R01\",\"ename\":\"\",\"dcode\":\"\",\"ozt\":\"(财务部)\",\"vtext\":\"报表已生成\"}");
@@ -197,7 +197,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J9_LogoutAndLoginSavesTheUserAndCancelEndsTheProgram()
+        public void LogoutAndLoginSavesTheUserAndCancelEndsTheProgram()
         {
             StartProgram();
             bool refused = false;
@@ -224,7 +224,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J10_ExitAsksAndEndsTheProgramOnlyOnYes()
+        public void ExitAsksAndEndsTheProgramOnlyOnYes()
         {
             StartProgram();
             bool answered = false;
@@ -246,7 +246,7 @@ namespace EfSignalRClient.Tests
         }
 
         [Fact]
-        public void J11_LostConnectionIsAnnouncedAndRecovered()
+        public void LostConnectionIsAnnouncedAndRecovered()
         {
             StartProgram();
             StopServer();
