@@ -10,7 +10,7 @@ namespace EfSignalRClient
         {
             // 托盘程序：主窗体不显示，只创建句柄供 Invoke 使用，消息循环运行到 Application.Exit()
             MainForm = new MainForm();
-            IntPtr handle = MainForm.Handle;
+            _ = MainForm.Handle;
             Application.Run();
         }
     }
