@@ -58,8 +58,11 @@ app.MapPost("/CbMessage/UpdateMessageTip", (string? id) =>
 
 app.MapPost("/CbMessage/QueryMessage", (string? id) =>
 {
-    JsonObject? notice = MessageHub.Find(id);
-    return new { d = notice == null ? "" : new JsonObject { ["sid"] = notice["sid"]?.DeepClone(), ["uabc"] = notice["uabc"]?.DeepClone(), ["id"] = notice["id"]?.DeepClone() }.ToJsonString() };
+    lock (MessageHub.Notices)
+    {
+        JsonObject? notice = MessageHub.Find(id);
+        return new { d = notice == null ? "" : new JsonObject { ["sid"] = notice["sid"]?.DeepClone(), ["uabc"] = notice["uabc"]?.DeepClone(), ["id"] = notice["id"]?.DeepClone() }.ToJsonString() };
+    }
 });
 
 app.MapGet("/NoticeApi.htm", (HttpRequest request) =>
